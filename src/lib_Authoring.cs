@@ -44,7 +44,7 @@ namespace CloseTheDoor
 
 			// The number of days between automatic update checks is 15 unless configuration gives
 			// another value.
-			gnCheckInterval = gLibConfig.GetSettings<int>(gsConfUpdateIntervalDays, 15);
+			gnCheckInterval = gLibConfig.GetSettings(gsConfUpdateIntervalDays, 15);
 		}
 
 		#region public string Get*()

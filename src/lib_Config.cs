@@ -412,7 +412,7 @@ namespace CloseTheDoor {
       return gdLang[sItem].Replace(@"\n", "\n");
     }
 
-    public string GetLocaleString(string sItem, string[] sParameters) {
+    public string GetLocaleString(string sItem, params string[] sParameters) {
       string sPhrase = GetLocaleString(sItem);
 
       if(sParameters != null) {
@@ -430,7 +430,7 @@ namespace CloseTheDoor {
       return sPhrase;
     }
 
-    public void ApplyLocaleStrings(ToolStripItemCollection[] tsmiColl) {
+    public void ApplyLocaleStrings(params ToolStripItemCollection[] tsmiColl) {
       foreach (ToolStripItemCollection tsiColl in tsmiColl) {
         foreach (ToolStripItem tsi in tsiColl) {
           if (!(tsi is ToolStripMenuItem || tsi is ToolStripButton))
@@ -446,7 +446,7 @@ namespace CloseTheDoor {
       }
     }
 
-    public void ApplyLocaleStrings(Control[] ctrFormControl) {
+    public void ApplyLocaleStrings(params Control[] ctrFormControl) {
       foreach (Control ctrControl in ctrFormControl) {
         if (ctrControl.Text.Length == 0)
           continue;
@@ -455,7 +455,7 @@ namespace CloseTheDoor {
       }
     }
 
-    public void ApplyLocaleStrings(DataGridViewColumnCollection[] dgcDataGridColumns) {
+    public void ApplyLocaleStrings(params DataGridViewColumnCollection[] dgcDataGridColumns) {
       foreach (DataGridViewColumnCollection dcoCols in dgcDataGridColumns) {
         foreach (DataGridViewColumn dgcCol in dcoCols) {
           if (dgcCol.HeaderText.Length == 0)

@@ -172,7 +172,7 @@ namespace CloseTheDoor {
             Hexadecimal = 16,
         }
 
-        public static string Variable_ReplaceList(string sInput, object[] oValue) {
+        public static string Variable_ReplaceList(string sInput, params object[] oValue) {
             return Variable_ReplaceList(sInput, null, oValue);
         }
 
