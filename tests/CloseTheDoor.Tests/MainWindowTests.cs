@@ -19,7 +19,7 @@ namespace CloseTheDoor.Tests {
         Ui.Init("showSummaryDialog;0");
         Form1 frm = Ui.Main();
 
-        DataGridViewRow row = Ui.Rows(frm, pChild.Id).Single();
+        DataGridViewRow row = Ui.Rows(frm, pChild.Id).Single(r => (string)r.Cells["colProtocol"].Value == "TCP");
         Assert.Equal("127.0.0.2", row.Cells["colIpAddress"].Value);
         Assert.Equal(nPort, row.Cells["colIpPort"].Value);
         Assert.Equal("TCP", row.Cells["colProtocol"].Value);
@@ -137,8 +137,8 @@ namespace CloseTheDoor.Tests {
         for (int i = 0; i < 300 && fMainWindows().Length < 2; i++) System.Threading.Thread.Sleep(100);
         Assert.Equal(2, fMainWindows().Length);
       } finally {
-        pFirst.Kill();
-        if (pThird != null) pThird.Kill();
+        foreach (Process p in new[] { pFirst, pThird })
+          if (p != null && !p.HasExited) p.Kill();
       }
     }
 

@@ -69,6 +69,8 @@ namespace CloseTheDoor.Tests {
 
     /// <summary>A new user folder holding these settings, a new log and no dialog answers.</summary>
     public static void Settings(params string[] asSettings) {
+      // A window that a failed test left open goes
+      foreach (Form frm in Application.OpenForms.Cast<Form>().ToArray()) frm.Dispose();
       // The keys every Windows has (stubs/registry.sh makes them for the program)
       Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services").Close();
       using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Nls\CodePage")) {
@@ -126,9 +128,12 @@ namespace CloseTheDoor.Tests {
       }
     }
 
-    /// <summary>A child listening on TCP 127.0.0.2 (the program leaves 127.0.0.1 out); nPort is its port.</summary>
+    /// <summary>
+    /// A child listening on TCP and UDP port nPort of 127.0.0.2 (the program leaves 127.0.0.1 out), so
+    /// that the main grid has two rows of it. Its command line is its own.
+    /// </summary>
     public static Process Listener(out int nPort) {
-      ProcessStartInfo psi = new ProcessStartInfo("python3", "-c \"import socket,time;s=socket.socket();s.bind(('127.0.0.2',0));s.listen();print(s.getsockname()[1],flush=True);time.sleep(600)\"");
+      ProcessStartInfo psi = new ProcessStartInfo("python3", "-c \"import socket,time;s=socket.socket();s.bind(('127.0.0.2',0));s.listen();u=socket.socket(type=socket.SOCK_DGRAM);u.bind(s.getsockname());print(s.getsockname()[1],flush=True);time.sleep(600)#" + Guid.NewGuid().ToString("N") + "\"");
       psi.UseShellExecute = false;
       psi.RedirectStandardOutput = true;
       Process p = Process.Start(psi);
@@ -154,6 +159,12 @@ namespace CloseTheDoor.Tests {
     public static List<DataGridViewRow> Rows(Form1 frm, int nPid) {
       DataGridView dgv = (DataGridView)Get(frm, "dgvListening");
       return dgv.Rows.Cast<DataGridViewRow>().Where(r => (int)r.Cells["colProcessId"].Value == nPid).ToList();
+    }
+
+    /// <summary>Selects these rows of the grid, and only them.</summary>
+    public static void Select(IEnumerable<DataGridViewRow> rows) {
+      rows.First().DataGridView.ClearSelection();
+      foreach (DataGridViewRow row in rows) row.Selected = true;
     }
 
     public static void Pump(Func<bool> bDone = null, int nMs = 300) {
