@@ -120,16 +120,22 @@ namespace CloseTheDoor.Tests {
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = sConfig;
         return Process.Start(psi);
       };
-      Func<string[]> fMainWindows = () => Ui.Output("xdotool", "search --name \"^CloseTheDoor v[0-9.]+ - \"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+      Func<string[]> fMainWindows = () => Ui.Output("xdotool", "search --onlyvisible --name \"^CloseTheDoor v[0-9.]+ - \"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
       Process pFirst = fStart(), pThird = null;
       try {
-        Ui.Output("timeout", "30 xdotool search --sync --name \"^CloseTheDoor v[0-9.]+ - \"");
+        Ui.Output("timeout", "30 xdotool search --sync --onlyvisible --name \"^CloseTheDoor v[0-9.]+ - \"");
         Process pSecond = fStart();
-        string sDialog = Ui.Output("timeout", "30 xdotool search --sync --name \"^CloseTheDoor v[0-9.]+$\"").Trim();
-        Assert.NotEqual("", sDialog);
-        Ui.Output("xdotool", "key --window " + sDialog + " Return");
-        Assert.True(pSecond.WaitForExit(10000));
+        bool bDialog = false;
+        for (int i = 0; i < 40 && !pSecond.HasExited; i++) {
+          foreach (string sDialog in Ui.Output("xdotool", "search --onlyvisible --name \"^CloseTheDoor v[0-9.]+$\"").Split('\n').Where(s => s.Length > 0)) {
+            bDialog = true;
+            Ui.Output("xdotool", "key --window " + sDialog + " Return");
+          }
+          pSecond.WaitForExit(500);
+        }
+        Assert.True(bDialog);
+        Assert.True(pSecond.HasExited);
         Assert.Single(fMainWindows());
 
         File.AppendAllText(sSettings, "allowMultipleInstances;1\n");

@@ -18,6 +18,7 @@ namespace CloseTheDoor.Tests {
     static readonly string gsLogName = lib_Log.gsLogFile;
     static readonly Queue<object> gqAnswers = new Queue<object>();
     static readonly HashSet<Form> gsetHandled = new HashSet<Form>();
+    static Exception gexInWindow;
 
     /// <summary>Message box texts and the file names that save dialogs proposed, in order.</summary>
     public static readonly List<string> Shown = new List<string>();
@@ -126,6 +127,9 @@ namespace CloseTheDoor.Tests {
           Thread.Sleep(10);
         }
       }
+      Exception ex = gexInWindow;
+      gexInWindow = null;
+      if (ex != null) throw new Exception("In a modal window: " + ex.Message, ex);
     }
 
     /// <summary>
@@ -191,7 +195,14 @@ namespace CloseTheDoor.Tests {
           frm.BeginInvoke((Action)delegate { ((Button)Get(fd, oAnswer is string ? "openSaveButton" : "cancelButton")).PerformClick(); });
         } else {
           Action<Form> act = oAnswer as Action<Form> ?? (f => f.Close());
-          frm.BeginInvoke(act, frm);
+          frm.BeginInvoke((Action)delegate {
+            try {
+              act(frm);
+            } catch (Exception ex) {
+              gexInWindow = ex;
+              frm.Close();
+            }
+          });
         }
         return;
       }
