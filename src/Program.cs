@@ -23,10 +23,10 @@ namespace CloseTheDoor {
         ///</summary>
         public static lib_Web gLibWeb = new lib_Web();
         /// <summary>
-        /// Shared by all forms; built during static initialization, before Main runs, so it only
-        /// receives the configuration object and not yet its loaded settings.
+        /// Shared by all forms; built by Init once the settings are loaded, since it reads the update
+        /// interval from them.
         /// </summary>
-        public static lib_Authoring gLibAuthoring = new lib_Authoring(gLibConfig, gLibWeb, "closethedoor", 561350, 2277260);
+        public static lib_Authoring gLibAuthoring;
         public static lib_FileCsv gLibFileCsv = new lib_FileCsv(gLibConfig);
 
         /// <summary>
@@ -72,6 +72,7 @@ namespace CloseTheDoor {
             // Settings must be loaded first, since the log file path is resolved inside the user's
             // application data folder.
             lib_Log.gsLogFile = gLibConfig.UserAppDataFile(lib_Log.gsLogFile);
+            gLibAuthoring = new lib_Authoring(gLibConfig, gLibWeb, "closethedoor", 561350, 2277260);
 
             // Start logging if allowed by settings
             if (!gLibConfig.GetSettings("disableLog", false)) {
