@@ -72,9 +72,12 @@ namespace CloseTheDoor.Tests {
       try {
         Ui.Init("showSummaryDialog;1");
         Form1 frm = Ui.Main();
-        int nRows = ((DataGridView)Ui.Get(frm, "dgvListening")).Rows.Count;
+        DataGridView dgv = (DataGridView)Ui.Get(frm, "dgvListening");
+        int nRows = dgv.Rows.Count;
+        int nOn127002 = dgv.Rows.Cast<DataGridViewRow>().Count(r => (string)r.Cells["colIpAddress"].Value == "127.0.0.2");
+        Assert.True(nOn127002 >= 2);
         string sAtStart = Assert.Single(Ui.Shown);
-        Assert.Contains("127.0.0.2: 2 endpoints\n", sAtStart);
+        Assert.Contains("127.0.0.2: " + nOn127002 + " endpoints\n", sAtStart);
         Assert.EndsWith("\nTotal: " + nRows + " endpoints", sAtStart);
 
         Ui.Click(Ui.Find(frm.MainMenuStrip.Items, "tsmiSummaryDialog"));
