@@ -125,10 +125,10 @@ namespace CloseTheDoor.Tests {
       };
       Func<string[]> fMainWindows = () => Ui.Output("xdotool", "search --onlyvisible --name \"^CloseTheDoor v[0-9.]+ - \"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-      Process pFirst = fStart(), pThird = null;
+      Process pFirst = fStart(), pSecond = null, pThird = null;
       try {
         Ui.Output("timeout", "30 xdotool search --sync --onlyvisible --name \"^CloseTheDoor v[0-9.]+ - \"");
-        Process pSecond = fStart();
+        pSecond = fStart();
         bool bDialog = false;
         for (int i = 0; i < 40 && !pSecond.HasExited; i++) {
           foreach (string sDialog in Ui.Output("xdotool", "search --onlyvisible --name \"^CloseTheDoor v[0-9.]+$\"").Split('\n').Where(s => s.Length > 0)) {
@@ -146,7 +146,7 @@ namespace CloseTheDoor.Tests {
         for (int i = 0; i < 300 && fMainWindows().Length < 2; i++) System.Threading.Thread.Sleep(100);
         Assert.Equal(2, fMainWindows().Length);
       } finally {
-        foreach (Process p in new[] { pFirst, pThird })
+        foreach (Process p in new[] { pFirst, pSecond, pThird })
           if (p != null && !p.HasExited) p.Kill();
       }
     }
