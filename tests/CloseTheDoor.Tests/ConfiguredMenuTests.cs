@@ -100,7 +100,7 @@ namespace CloseTheDoor.Tests {
           dVariables = (Dictionary<string, object>)Ui.Call(frm2, "GetVariables", ((DataGridView)Ui.Get(frm2, "dgvServices")).Rows[0]);
           frm2.Close();
         }));
-        Ui.Click(Ui.Find(((ContextMenuStrip)Ui.Get(frm, "cmsDgvListening")).Items, "tsmiServicesDetails"));
+        Ui.Click(Ui.ContextItem(frm, "cmsDgvListening", "tsmiServicesDetails"));
         Assert.Equal("tsmiServiceUrl", tsiUrl.Name);
         Assert.Equal("Look up the service", tsiUrl.Text);
         Assert.Equal("https://example.org/${SERVICES}/${PORT}", tsiUrl.Tag);

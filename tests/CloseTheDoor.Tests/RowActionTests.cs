@@ -9,10 +9,6 @@ using Xunit;
 
 namespace CloseTheDoor.Tests {
   public class RowActionTests {
-    static ToolStripMenuItem Item(Form1 frm, string sName) {
-      return Ui.Find(((ContextMenuStrip)Ui.Get(frm, "cmsDgvListening")).Items, sName);
-    }
-
     [Fact]
     public void LocateSelectsEachExecutableOnceInExplorer() {
       string sExplorerLog = Path.Combine(Ui.TempDir(), "explorer.log");
@@ -26,7 +22,7 @@ namespace CloseTheDoor.Tests {
         Form1 frm = Ui.Main();
         Process pOwn = Process.GetCurrentProcess();
         Ui.Select(Ui.Rows(frm, pOwn.Id));
-        Ui.Click(Item(frm, "tsmiLocateExecutable"));
+        Ui.Click(Ui.ContextItem(frm, "cmsDgvListening", "tsmiLocateExecutable"));
         Ui.Pump(() => File.Exists(sExplorerLog), 5000);
         Ui.Pump();
         Assert.Equal(new[] { "select " + pOwn.MainModule.FileName }, File.ReadAllLines(sExplorerLog));
@@ -47,13 +43,13 @@ namespace CloseTheDoor.Tests {
       dgv.Rows.Add("0.0.0.0", 7, "UDP", "ghost", 999999, null, null, null, null, null);
       Ui.Select(dgv.Rows.Cast<DataGridViewRow>().Skip(dgv.Rows.Count - 2));
 
-      Ui.Click(Item(frm, "tsmiLocateExecutable"));
+      Ui.Click(Ui.ContextItem(frm, "cmsDgvListening", "tsmiLocateExecutable"));
       Assert.Equal(new[] { "An error occurred.\n\nThe System process has no executable file to locate.",
         "An error occurred.\n\nThe executable file of ghost (PID 999999) can't be found." }, Ui.Shown);
 
       Ui.Shown.Clear();
       Ui.Select(dgv.Rows.Cast<DataGridViewRow>().Skip(dgv.Rows.Count - 2).Take(1));
-      Ui.Click(Item(frm, "tsmiTerminateProcess"));
+      Ui.Click(Ui.ContextItem(frm, "cmsDgvListening", "tsmiTerminateProcess"));
       Assert.Equal(new[] { "An error occurred.\n\nThe System process can't be terminated." }, Ui.Shown);
       frm.Close();
     }
@@ -69,12 +65,12 @@ namespace CloseTheDoor.Tests {
         Ui.Select(Ui.Rows(frm, pChild.Id));
 
         Ui.Answer(DialogResult.Cancel);
-        Ui.Click(Item(frm, "tsmiTerminateProcess"));
+        Ui.Click(Ui.ContextItem(frm, "cmsDgvListening", "tsmiTerminateProcess"));
         Assert.Equal(new[] { "Terminate " + pChild.ProcessName + " (PID " + pChild.Id + ")?" }, Ui.Shown);
         Assert.False(pChild.WaitForExit(500));
 
         Ui.Answer(DialogResult.OK);
-        Ui.Click(Item(frm, "tsmiTerminateProcess"));
+        Ui.Click(Ui.ContextItem(frm, "cmsDgvListening", "tsmiTerminateProcess"));
         Assert.Equal(2, Ui.Shown.Count);
         Assert.True(pChild.WaitForExit(5000));
         frm.Close();

@@ -36,7 +36,7 @@ namespace CloseTheDoor.Tests {
     void OpenServices(params object[] aoAnswers) {
       Ui.Select(Ui.Rows(gfrmMain, gpChild.Id));
       Ui.Answer(aoAnswers);
-      Ui.Click(Ui.Find(((ContextMenuStrip)Ui.Get(gfrmMain, "cmsDgvListening")).Items, "tsmiServicesDetails"));
+      Ui.Click(Ui.ContextItem(gfrmMain, "cmsDgvListening", "tsmiServicesDetails"));
     }
 
     static DataGridView Grid(Form frm) {
@@ -91,7 +91,7 @@ namespace CloseTheDoor.Tests {
       Ui.Click(Ui.Find(gfrmMain.MainMenuStrip.Items, "tsmiRefresh"));
       tcp.Stop();
       Ui.Select(Ui.Rows(gfrmMain, Process.GetCurrentProcess().Id));
-      Ui.Click(Ui.Find(((ContextMenuStrip)Ui.Get(gfrmMain, "cmsDgvListening")).Items, "tsmiServicesDetails"));
+      Ui.Click(Ui.ContextItem(gfrmMain, "cmsDgvListening", "tsmiServicesDetails"));
       Assert.EndsWith(" (PID " + Process.GetCurrentProcess().Id + ") runs no service.", Assert.Single(Ui.Shown));
     }
 
@@ -135,11 +135,11 @@ namespace CloseTheDoor.Tests {
       OpenServices((Action<Form>)(frm => {
         Press(frm, "btnSrvcStop");
         Grid(frm).ClearSelection();
-        Ui.Find(((ContextMenuStrip)Ui.Get(frm, "cmsDgvServices")).Items, "tsmiServiceDisable").PerformClick();
+        Ui.ContextItem(frm, "cmsDgvServices", "tsmiServiceDisable").PerformClick();
         Ui.Pump();
         Ui.Select(new[] { Grid(frm).Rows[1] });
         lsSelected.Add(Name(frm, 1));
-        Ui.Find(((ContextMenuStrip)Ui.Get(frm, "cmsDgvServices")).Items, "tsmiServiceDisable").PerformClick();
+        Ui.ContextItem(frm, "cmsDgvServices", "tsmiServiceDisable").PerformClick();
         Ui.Pump();
         Assert.True(frm.Visible);
         frm.Close();
@@ -171,7 +171,7 @@ namespace CloseTheDoor.Tests {
       string sDir = Ui.TempDir();
       OpenServices((Action<Form>)(frm => {
         Press(frm, "btnSvcExportResults");
-        Ui.Find(((ContextMenuStrip)Ui.Get(frm, "cmsSvcMain")).Items, "tsmiSvcExportResults").PerformClick();
+        Ui.ContextItem(frm, "cmsSvcMain", "tsmiSvcExportResults").PerformClick();
         Ui.Pump();
         frm.Close();
       }), sDir + "/one.csv", DialogResult.OK, sDir + "/two.csv", DialogResult.OK);

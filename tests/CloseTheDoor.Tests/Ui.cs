@@ -104,6 +104,11 @@ namespace CloseTheDoor.Tests {
       return null;
     }
 
+    /// <summary>The item named sName of the context menu that frm holds in its field sMenu.</summary>
+    public static ToolStripMenuItem ContextItem(Form frm, string sMenu, string sName) {
+      return Find(((ContextMenuStrip)Get(frm, sMenu)).Items, sName);
+    }
+
     /// <summary>
     /// Answers for the next dialogs, in order: a DialogResult for a message box, a path (or null to
     /// cancel) for a save dialog, an Action&lt;Form&gt; run in any other modal window.
