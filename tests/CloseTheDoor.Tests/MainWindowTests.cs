@@ -113,6 +113,7 @@ namespace CloseTheDoor.Tests {
 
     [Fact]
     public void SecondStartShowsAlreadyRunningUnlessMultipleInstancesAreAllowed() {
+      Ui.Pump(); // the windows that earlier tests closed leave the screen, so that only the started copies' windows are found
       string sConfig = Ui.TempDir();
       string sVersion = FileVersionInfo.GetVersionInfo(Ui.RootDir + "/bin/Debug/net48/CloseTheDoor.exe").ProductVersion;
       string sSettings = Directory.CreateDirectory(sConfig + "/CloseTheDoor/CloseTheDoor/" + sVersion).FullName + "/settings.conf";
