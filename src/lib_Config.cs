@@ -287,9 +287,8 @@ namespace CloseTheDoor {
       Dictionary<string, string> dReturn = new Dictionary<string, string>();
 
       foreach (string[] lsItem in lsDataToConvert) {
-        // Keys keep their first value; lsItem must have at least two entries.
-        if (!dReturn.ContainsKey(lsItem[0]))
-          dReturn.Add(lsItem[0], lsItem[1]);
+        // A later value replaces an earlier one of the same key; lsItem must have at least two entries.
+        dReturn[lsItem[0]] = lsItem[1];
       }
 
       return dReturn;

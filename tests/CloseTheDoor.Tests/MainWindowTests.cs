@@ -153,6 +153,21 @@ namespace CloseTheDoor.Tests {
     }
 
     [Fact]
+    public void LanguageFileOfTheUsersLanguageOverridesLanguageConf() {
+      string sLocaleFile = Ui.BinDir + "/language-" + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".conf";
+      File.WriteAllText(sLocaleFile, "tsmiTitleFile;Fichier\n");
+      try {
+        Ui.Init("showSummaryDialog;0");
+        Form1 frm = Ui.Main();
+        Assert.Equal("Fichier", Ui.Find(frm.MainMenuStrip.Items, "tsmiTitleFile").Text);
+        Assert.Equal("&Refresh", Ui.Find(frm.MainMenuStrip.Items, "tsmiRefresh").Text);
+        frm.Close();
+      } finally {
+        File.Delete(sLocaleFile);
+      }
+    }
+
+    [Fact]
     public void MissingLanguageFileStopsTheStartWithALogEntry() {
       Ui.Settings("languageFile;none.conf");
       Ui.Run(() => Ui.Call(typeof(Program), "Main"));
