@@ -154,7 +154,7 @@ namespace CloseTheDoor.Tests {
 
     [Fact]
     public void LanguageFileOfTheUsersLanguageOverridesLanguageConf() {
-      string sLocaleFile = Ui.BinDir + "/language-" + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".conf";
+      string sLocaleFile = Ui.BinDir + "/language-" + Program.gLibConfig.GetLocaleId() + ".conf";
       File.WriteAllText(sLocaleFile, "tsmiTitleFile;Fichier\n");
       try {
         Ui.Init("showSummaryDialog;0");
