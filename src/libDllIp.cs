@@ -308,8 +308,16 @@ namespace CloseTheDoor
 		{
 			object[] oDetails = (object[])Array.CreateInstance(typeof(object), Enum.GetNames(typeof(ePidDetail)).Length);
 
-			Process proc = Process.GetProcessById(nPid);
-			string sProcessName = proc.ProcessName;
+			Process proc;
+			string sProcessName;
+			// A process that ended since the table was read keeps its row, with no details.
+			try
+			{
+				proc = Process.GetProcessById(nPid);
+				sProcessName = proc.ProcessName;
+			}
+			catch (ArgumentException) { return oDetails; }
+			catch (InvalidOperationException) { return oDetails; }
 			oDetails[(int)ePidDetail.sProcessName] = sProcessName;
 
 			// Only the name is filled for PID 4. The other slots stay null.

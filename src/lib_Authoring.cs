@@ -301,9 +301,13 @@ namespace CloseTheDoor
 			string sCurrent;
 			sCurrent = "v" + Application.ProductVersion;
 			int nReturn;
-			// This is a culture-aware string comparison, not a numeric one, so "v1.10" sorts
-			// before "v1.9".
-			nReturn = String.Compare(sCurrent, sLatest);
+			// Numbers are compared as numbers, so "v1.10" is newer than "v1.9"; a version that
+			// isn't only numbers is compared as text.
+			Version vCurrent, vLatest;
+			if (Version.TryParse(Application.ProductVersion, out vCurrent) && Version.TryParse(sLatest.TrimStart('v'), out vLatest))
+				nReturn = vCurrent.CompareTo(vLatest);
+			else
+				nReturn = String.Compare(sCurrent, sLatest);
 			if (nReturn >= 0)
 			{
 				return false;

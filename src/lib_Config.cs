@@ -110,8 +110,8 @@ namespace CloseTheDoor {
       // write to user file if comes from install direct
       string sFilePath;
       // Settings read from beside the program are saved to the per-user copy instead, keeping the
-      // install folder unmodified.
-      if (gsConfSettings.StartsWith(gsExecPath)) {
+      // install folder unmodified; the portable mode's copy in the profile folder is that copy.
+      if (gsConfSettings.StartsWith(gsExecPath) && !gsConfSettings.StartsWith(gsExecPath + gsDefaultProfileDir)) {
         sFilePath = gsConfSettings.Substring(gsExecPath.Length);
         sFilePath = UserAppDataFile(sFilePath);
       } else
@@ -417,14 +417,15 @@ namespace CloseTheDoor {
       if(sParameters != null) {
         for (int i = 0; i < sParameters.Length; i++)
           sPhrase = sPhrase.Replace("${" + (i+1) + "}", sParameters[i].Replace(@"\", @"\/"));
-
-        sPhrase = sPhrase.Replace(@"\/", @"\");
       }
 
       // http://stackoverflow.com/questions/9113538/actionscript-string-replace-n-with-n-etc
       sPhrase = sPhrase.Replace(@"\n", "\n");
       // "\0n" is an escape for a literal backslash-n that survives the newline replacement above.
       sPhrase = sPhrase.Replace(@"\0n", @"\n");
+      // The parameters' backslashes, masked so that they make no line break, come back last.
+      if(sParameters != null)
+        sPhrase = sPhrase.Replace(@"\/", @"\");
 
       return sPhrase;
     }

@@ -329,8 +329,11 @@ namespace CloseTheDoor {
                 // value already turned into text.
                 sInput = sInput.Replace("${" + sVariable[j] + "}", value);
                 string sMatch = "${" + sVariable[j] + ":";
+                // The search goes on after each inserted value, so a value holding a tag is not
+                // read again.
+                int nFrom = 0;
                 while (true) {
-                    int nStart = sInput.IndexOf(sMatch);
+                    int nStart = sInput.IndexOf(sMatch, nFrom);
                     if (nStart == -1) {
                         break;
                     }
@@ -341,17 +344,18 @@ namespace CloseTheDoor {
                     }
 
                     string sPart = sInput.Substring(nStart, (nEnd - nStart) + 1);
-                    nStart += sMatch.Length;
-                    string[] sOption = sInput.Substring(nStart, nEnd - nStart).Split(':');
+                    string sValue = value;
+                    string[] sOption = sInput.Substring(nStart + sMatch.Length, nEnd - nStart - sMatch.Length).Split(':');
                     int nOption = 0;
                     // Options are a sum of geOptVariableEncode flags; e.g. ${1:2} applies Unicode
                     // url encoding. A non-number leaves the value unchanged but the tag is still
-                    // removed.
+                    // removed. Each tag encodes the plain value.
                     if (int.TryParse(sOption[0], out nOption)) {
-                        value = Variable_ReplaceOptions(value, nOption, sOption);
+                        sValue = Variable_ReplaceOptions(value, nOption, sOption);
                     }
 
-                    sInput = sInput.Replace(sPart, value);
+                    sInput = sInput.Substring(0, nStart) + sValue + sInput.Substring(nStart + sPart.Length);
+                    nFrom = nStart + sValue.Length;
                 }
             }
             return sInput;
@@ -369,7 +373,7 @@ namespace CloseTheDoor {
 
             // Standard: prevents javascript code injection (for direct usage in HTML web browser intefrace)
             if ((nOptions & ((int) geOptVariableEncode.Javascript)) == ((int) geOptVariableEncode.Javascript)) {
-                sInput = sInput.Replace("'", "\\'").Replace("\"", "\\\"");
+                sInput = sInput.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"");
             }
 
             // Url decoding, or url encoding to mimimize invalid query caused by special characters.

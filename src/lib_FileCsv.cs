@@ -82,6 +82,10 @@ namespace CloseTheDoor {
                 // A trailing separator makes the last cell end like the others, so the loop can
                 // close cells only on separators.
                 string sLine = srFileIn.ReadLine() + gsExportSeparator; // fixing parser errors
+                // A quoted cell can hold line breaks: while the quotes are unbalanced, the record
+                // goes on over the next line.
+                while (sLine.Split('"').Length % 2 == 0 && !srFileIn.EndOfStream)
+                    sLine = sLine.Remove(sLine.Length - gsExportSeparator.Length) + "\n" + srFileIn.ReadLine() + gsExportSeparator;
                 int j = 0;
 
                 for (int i = 0; i < sLine.Length; i++) {
@@ -98,10 +102,11 @@ namespace CloseTheDoor {
                         j = i + 1;
                     } else if (sLine[i] == '"') {
                         int nQuote = -1;
+                        // A doubled quote stands for a quote inside the cell; the first single one closes it.
                         while (true) {
                             nQuote = sLine.IndexOf('"', i + 1);
-                            if (nQuote == i + 1) {
-                                i++;
+                            if (nQuote > -1 && nQuote + 1 < sLine.Length && sLine[nQuote + 1] == '"') {
+                                i = nQuote + 1;
                             } else {
                                 break;
                             }

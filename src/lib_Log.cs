@@ -265,8 +265,6 @@ namespace CloseTheDoor
 				// on to a new dated file.
 				string sLogFile = ReplaceDateTimeVars(gsLogFile);
 				bool bExist = File.Exists(sLogFile);
-				StreamWriter fout;
-				fout = new StreamWriter(sLogFile, true, Encoding.Default);
 				List<string[]> lCsvData;
 				lCsvData = new List<string[]>();
 				// The header row is written only when the file did not exist before this append,
@@ -339,8 +337,9 @@ namespace CloseTheDoor
 				}
 				// The -1 argument is passed to the CSV writer as it stands; its meaning lies in
 				// that writer.
-				lib_FileCsv.WriteFile(fout, lCsvData.ToArray(), -1);
-				fout.Close();
+				// The file is opened once the row is made, and closed even when writing fails.
+				using (StreamWriter fout = new StreamWriter(sLogFile, true, Encoding.Default))
+					lib_FileCsv.WriteFile(fout, lCsvData.ToArray(), -1);
 			}
 			catch
 			{

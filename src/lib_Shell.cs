@@ -21,7 +21,7 @@ namespace CloseTheDoor {
 
     lib_Config gLibConfig;
 
-    Dictionary<string, string> gdRegAssoc = new Dictionary<string, string>();
+    System.Collections.Concurrent.ConcurrentDictionary<string, string> gdRegAssoc = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
 
     public lib_Shell(lib_Config libConfig) {
       gLibConfig = libConfig;
@@ -62,8 +62,8 @@ namespace CloseTheDoor {
       if (sLowExtension.Length == 0)
         return gLibConfig.GetLocaleString(gsLangAssociationNoExtension, gsDefaultLangAssociationNoExtension);
 
-      // Fast path read outside the lock; the check is repeated under the lock so only one thread
-      // adds a given extension and Add never sees a duplicate key.
+      // Fast path read outside the lock, which a concurrent dictionary allows; the check is
+      // repeated under the lock so only one thread looks up and adds a given extension.
       if (gdRegAssoc.ContainsKey(sLowExtension))
         return gdRegAssoc[sLowExtension];
 
@@ -97,7 +97,7 @@ namespace CloseTheDoor {
         }
         // Results are cached for the life of this instance, so registry changes made later are not
         // seen.
-        gdRegAssoc.Add(sLowExtension, sReturn);
+        gdRegAssoc.TryAdd(sLowExtension, sReturn);
         return sReturn;
       }
     }
@@ -246,8 +246,9 @@ regsvr32 [/u] [/s] [/n] [/i[:cmdline]] dllname
 
       Process p = Process.Start(sPath);
       // Waiting for the handler keeps the .cmd file until it has run; the .txt file is left in the
-      // temp folder.
-      p.WaitForExit();
+      // temp folder. No process is given when a running viewer opens the file.
+      if (p != null)
+        p.WaitForExit();
       if (bShowInConsole)
         File.Delete(sPath);
     }
@@ -277,9 +278,9 @@ regsvr32 [/u] [/s] [/n] [/i[:cmdline]] dllname
       ps.StandardOutputEncoding = geCpOem;
 
       Process process = Process.Start(ps);
-      // Reading to the end blocks until the child closes its output; the process object is not
-      // disposed here.
+      // Reading to the end blocks until the child closes its output.
       string output = process.StandardOutput.ReadToEnd();
+      process.Close();
 
       return output;
     }

@@ -136,8 +136,9 @@ namespace CloseTheDoor
 		public string Url_ParamEncode(string sValue)
 		{ // RFC 3986 / + = space
 			string sRtn = string.Empty;
-			foreach (char c in sValue.ToCharArray())
+			foreach (byte b in Encoding.UTF8.GetBytes(sValue))
 			{
+				char c = (char)b;
 				if (c == ' ')
 					sRtn += "+";
 				else
@@ -149,8 +150,7 @@ namespace CloseTheDoor
 						sRtn += sOneChar;
 					else
 					{
-						// Escapes the UTF-16 code unit, not encoded bytes: "é" becomes "%E9", and
-						// chars above 0xFF give more than two hex digits, e.g. "%20AC".
+						// Escapes each byte of the UTF-8 encoding: "é" becomes "%C3%A9".
 						int nAscii = System.Convert.ToInt32(c);
 						sRtn += "%" + string.Format("{0:X2}",nAscii);
 					}
@@ -278,10 +278,11 @@ namespace CloseTheDoor
 			foreach (string sParam in sUrl.Split('&'))
 			{
 				nWhere = sParam.IndexOf('=');
+				// A repeated name keeps its last value.
 				if (nWhere > -1)
-					dParams.Add(sParam.Substring(0,nWhere),sParam.Substring(nWhere+1));
+					dParams[sParam.Substring(0,nWhere)] = sParam.Substring(nWhere+1);
 				else
-					dParams.Add(sParam,string.Empty);
+					dParams[sParam] = string.Empty;
 			}
 			return(dParams);
 		} // Url_GetParameters
@@ -294,9 +295,9 @@ namespace CloseTheDoor
 			if (nGtSign == -1) return(null);
 			int nEndTag = sHtmlTag.IndexOf('>',nGtSign+1);
 			if (nEndTag == -1) return(null);
-			// Attributes start after the first space, so a tag with no space ("<br>") yields null
-			// rather than an empty set.
-			int nStart = sHtmlTag.IndexOf(' ',nGtSign+1);
+			// Attributes start after the first white space, so a tag with none ("<br>") yields
+			// null rather than an empty set.
+			int nStart = sHtmlTag.IndexOfAny(new char[] { ' ', '\t', '\r', '\n' },nGtSign+1);
 			if (nStart == -1) return(null);
 
 			Dictionary<string,string> dAtts = Html_GetTagAttributs(sHtmlTag,sHtmlTag.ToLower(),nStart,nEndTag);
@@ -337,17 +338,18 @@ namespace CloseTheDoor
 					nEqSign = 1;
 				}
 				// End of tag
-				else if (cWhere == '>' || cWhere == '/')
+				// A slash ends the tag unless it begins an unquoted value ("href=/x")
+				else if (cWhere == '>' || (cWhere == '/' && nEqSign == 0))
 					i = nEnd; // break
 				// Word Attribut
-				else if (!char.IsSeparator(cWhere))
+				else if (!char.IsWhiteSpace(cWhere))
 				{
 					// A new word after a name with no "=" means the previous name was a valueless
 					// attribute (for example "checked"), stored with a null value.
 					if (nEqSign == 0 && sAttName != null) { dAtts.Add(sAttName.ToLower(),null); sAttName = null; }
 					nAttWordPos = i;
 					cWhere = sHtmlTag[i];
-					while ((i < nEnd) && (!char.IsSeparator(cWhere)) && (cWhere != '=') && (cWhere != '>') && (cWhere != '/'))
+					while ((i < nEnd) && (!char.IsWhiteSpace(cWhere)) && (cWhere != '=') && (cWhere != '>') && (cWhere != '/' || nEqSign == 1))
 					{
 						i++;
 						cWhere = sHtmlTag[i];
@@ -400,12 +402,12 @@ namespace CloseTheDoor
 				string[] asCookieParts;
 
 				string sTempCookie = sActCookie.Trim();
-				asCookieParts = sTempCookie.Split('='); ;
+				asCookieParts = sTempCookie.Split(new char[] { '=' }, 2); ;
 				sCookieName = asCookieParts[0].TrimEnd();
 
 				if (sCookieName.Length == 0) continue;
-				// On a repeated cookie name the first value wins; text after a second "=" is
-				// dropped, so "a=b=c" gives "b".
+				// On a repeated cookie name the first value wins; the value runs to the end, so
+				// "a=b=c" gives "b=c".
 				if (!loRtn.ContainsKey(sCookieName))
 				{
 					if (asCookieParts.Length == 1)
@@ -452,7 +454,7 @@ namespace CloseTheDoor
 			int nLevel = -1;
 
 			// Build table of 'objects'
-			char[] seps = { '[', ']', '{', '}', ',', ':', '"', ' ' };
+			char[] seps = { '[', ']', '{', '}', ',', ':', '"', ' ', '\t', '\r', '\n' };
 			int nSep;
 			char cSep;
 			for (nSep = 0; nSep < sData.Length; nSep++)
@@ -507,12 +509,13 @@ namespace CloseTheDoor
 				case '"':
 					{ // String type
 						int nStart = nSep;
+						// A quote is escaped when an odd number of backslashes stands before it.
 						do
 						{
 							nSep = sData.IndexOf('"', nSep + 1);
 							if (nSep == -1)
 								throw new Exception(gsErrJsonInvalidFormat);
-						} while (sData[nSep - 1] == '\\');
+						} while ((nSep - nStart - 1 - sData.Substring(nStart + 1, nSep - nStart - 1).TrimEnd('\\').Length) % 2 == 1);
 						int[] aWhere = (int[])Array.CreateInstance(typeof(int), Enum.GetNames(typeof(geJsonInfo)).Length);
 						aWhere[(int)geJsonInfo.Type] = (int)geJsonType.String;
 						aWhere[(int)geJsonInfo.Level] = nLevel;
@@ -523,16 +526,15 @@ namespace CloseTheDoor
 					}
 				default:
 					{ // Value type
-						if (cSep != ' ')
+						if (cSep != ' ' && cSep != '\t' && cSep != '\r' && cSep != '\n')
 						{ // not a space
 							int nStart = nSep;
 							// Scans a bare token (number, true, false, null) up to the next
-							// separator; a token at the very end of the text with no closing
-							// bracket after it runs past the string and throws
-							// IndexOutOfRangeException.
+							// separator or the end of the text.
 							while (cSep.ToString().IndexOfAny(seps) == -1)
 							{
 								nSep++;
+								if (nSep == sData.Length) break;
 								cSep = sData[nSep];
 							}
 							nSep--; // prompt
@@ -570,8 +572,9 @@ namespace CloseTheDoor
 			{
 			case (int)geJsonType.Value:
 				{
-					// Numbers are tried as int, then long, then float, then double, so 5 comes
-					// back as Int32 and 5000000000 as Int64; parsing uses the current culture.
+					// Numbers are tried as int, then long, then float when it holds the value
+					// exactly, then double, so 5 comes back as Int32, 5000000000 as Int64 and 0.1
+					// as Double; parsing uses the current culture.
 					string sValue = sData.Substring(aInfo[(int)geJsonInfo.PosStart], aInfo[(int)geJsonInfo.PosEnd] - aInfo[(int)geJsonInfo.PosStart] + 1).ToLower();
 					switch (sValue)
 					{
@@ -592,7 +595,7 @@ namespace CloseTheDoor
 							return lValue;
 						// Float ?
 						float fValue;
-						if (float.TryParse(sValue, out fValue))
+						if (float.TryParse(sValue, out fValue) && fValue == double.Parse(sValue))
 							return fValue;
 						// Double
 						double dValue;

@@ -168,6 +168,17 @@ namespace CloseTheDoor.Tests {
     }
 
     [Fact]
+    public void EachOptionTagOfALanguageTextEncodesThePlainValue() {
+      string sLanguageFile = Ui.TempDir() + "/test.conf";
+      File.WriteAllText(sLanguageFile, "titleMainRefresh;${1:16} hex, ${1:1} in all\n");
+      Ui.Init("showSummaryDialog;0", "languageFile;language.conf;" + sLanguageFile);
+      Form1 frm = Ui.Main();
+      System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(frm.Text, " - 0x([0-9a-f]+) hex, (.*) in all - ");
+      Assert.Equal(Convert.ToInt32(m.Groups[1].Value, 16).ToString(), m.Groups[2].Value);
+      frm.Close();
+    }
+
+    [Fact]
     public void MissingLanguageFileStopsTheStartWithALogEntry() {
       Ui.Settings("languageFile;none.conf");
       Ui.Run(() => Ui.Call(typeof(Program), "Main"));

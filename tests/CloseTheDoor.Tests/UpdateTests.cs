@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -98,6 +99,23 @@ namespace CloseTheDoor.Tests {
       Assert.Equal(new[] { "Check for updates each time the program starts?", "No update is available." }, Ui.Shown);
       Assert.Contains("updateCheckAtStartUp;1", UserSettings());
       Assert.Contains(UserSettings(), s => s.StartsWith("updateLastCheck;" + DateTime.UtcNow.ToString("yyyy-MM-dd ")));
+    }
+
+    [Fact]
+    public void InPortableModeTheDateIsSavedInTheProfileFolderBesideTheProgram() {
+      Site(gsVersion + "/CloseTheDoor.zip");
+      string sProgramDir = Ui.TempDir();
+      foreach (string sFile in Directory.GetFiles(Ui.BinDir, "*.txt").Concat(new[] { Ui.BinDir + "/language.conf" }))
+        File.Copy(sFile, sProgramDir + "/" + Path.GetFileName(sFile));
+      File.WriteAllText(sProgramDir + "/settings.conf", "languageFile;language.conf\nportableMode;1\n");
+      Directory.CreateDirectory(sProgramDir + "/default");
+      File.WriteAllText(sProgramDir + "/default/settings.conf", "showSummaryDialog;0\n");
+      Ui.Settings();
+      typeof(lib_Config).GetField("gsExecPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Program.gLibConfig, sProgramDir + "\\");
+      Ui.Call(typeof(Program), "Init");
+      CheckForUpdates(DialogResult.No, DialogResult.OK);
+      Assert.Equal(new[] { "Check for updates each time the program starts?", "No update is available." }, Ui.Shown);
+      Assert.Contains(File.ReadAllLines(sProgramDir + "/default/settings.conf"), s => s.StartsWith("updateLastCheck;"));
     }
 
     [Fact]
