@@ -207,13 +207,13 @@ namespace CloseTheDoor
 
 					case "tsmiCommand":
 						object oButtonTag = tsmiClicked.Tag;
-						// A string[] Tag comes from a program button; any other Tag is cast to
-						// string as a website URL.
+						// A string[] Tag comes from a program button and a string from a website
+						// button; the number of an option 3 button does nothing.
 						if (oButtonTag is string[])
 						{
 							RunButtonCommandInfos((string[])oButtonTag);
 						}
-						else
+						else if (oButtonTag is string)
 						{
 							Program.SearchTheWeb((string)oButtonTag);
 						}
@@ -302,8 +302,9 @@ namespace CloseTheDoor
 					System.Diagnostics.Process.Start(sExec, sArgs);
 				}
 			}
-			catch (System.ComponentModel.Win32Exception)
+			catch (System.ComponentModel.Win32Exception ex)
 			{
+				Program.ExceptionMsg(ex);
 			}
 		}
 
@@ -517,10 +518,12 @@ namespace CloseTheDoor
 					string sPort = dgvRow.Cells["colIpPort"].Value.ToString();
 					string sProcessName = (string)dgvRow.Cells["colProcessName"].Value;
 
-					Form2 of2 = new Form2(sProtocolName, sPort, Program.gsSimpleOsVersion, sProcessName, nPid);
-					of2.FeedServices(GetServices(dgvRow, sProcessName, nPid));
+					using (Form2 of2 = new Form2(sProtocolName, sPort, Program.gsSimpleOsVersion, sProcessName, nPid))
+					{
+						of2.FeedServices(GetServices(dgvRow, sProcessName, nPid));
 
-					of2.ShowDialog(this);
+						of2.ShowDialog(this);
+					}
 				}
 				catch (Exception ex)
 				{

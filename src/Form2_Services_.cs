@@ -48,8 +48,9 @@ namespace CloseTheDoor {
     public void FeedServices (string[] sService) {
       for (int i = 0; i < sService.Length; i++) {
         try {
-          ServiceController objService = new ServiceController (sService[i]);
-          object[] asObj = { false, sService[i], objService.DisplayName };
+          object[] asObj;
+          using (ServiceController objService = new ServiceController (sService[i]))
+            asObj = new object[] { false, sService[i], objService.DisplayName };
 
           dgvServices.Rows.Add (asObj);
 
@@ -166,9 +167,10 @@ namespace CloseTheDoor {
       if (MessageBox.Show (sMsg, Program.gsAppDesc, MessageBoxButtons.OKCancel, myIcon, MessageBoxDefaultButton.Button2) == DialogResult.Cancel) return true;
 
       foreach (string sService in asServices) {
+        ServiceController objService = null;
         try {
           // https://docs.microsoft.com/de-de/dotnet/api/system.serviceprocess.servicecontroller.servicename
-          ServiceController objService = new ServiceController (sService);
+          objService = new ServiceController (sService);
           // Stop only sends the request and does not wait for the service to reach the stopped
           // state before the registry is changed.
           if (objService.CanStop) objService.Stop();
@@ -191,6 +193,8 @@ namespace CloseTheDoor {
 
         } catch (Exception e) {
           Program.ExceptionMsg (e);
+        } finally {
+          if (objService != null) objService.Dispose();
         }
       }
 

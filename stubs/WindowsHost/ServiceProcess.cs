@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using WindowsHost;
 
 namespace System.ServiceProcess {
-  public class ServiceController {
+  public class ServiceController : System.ComponentModel.Component {
     string gsName;
 
     public ServiceController(string sName) {

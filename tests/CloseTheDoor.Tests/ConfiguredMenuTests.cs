@@ -23,19 +23,20 @@ namespace CloseTheDoor.Tests {
     [Fact]
     public void ToolsCommandsAndWebsitesHoldTheAcceptedLinesAndAToolStartsItsProgram() {
       Environment.SetEnvironmentVariable("CTD_DIR", gsDir);
-      Init(new[] { "tsmiToolTouch;Touch a file", "fileName;made-by-tool", "tsmiCommandEcho;Echo", "tsmiWebsiteSite;Site" },
-        "menuItemsTools;Touch;-;Missing;Unknown;Short", "tsmiToolTouch;0;/usr/bin/touch;%CTD_DIR%/${lang:fileName}",
+      Init(new[] { "tsmiToolTouch;Touch a file", "fileName;made-by-tool", "tsmiCommandEcho;Echo", "tsmiWebsiteSite;Site", "tsmiToolLabel;A label" },
+        "menuItemsTools;Touch;-;Missing;Unknown;Short;Label", "tsmiToolTouch;0;/usr/bin/touch;%CTD_DIR%/${lang:fileName}", "tsmiToolLabel;3",
         "tsmiToolMissing;0;/nonexistent/program;x", "tsmiToolUnknown;7;/usr/bin/touch;x", "tsmiToolShort;0;/usr/bin/touch",
         "menuItemsCommands;Echo", "tsmiCommandEcho;1;/bin/echo;${Personal}",
         "menuItemsWebsites;Site;NoScheme", "tsmiWebsiteSite;2;https://example.org/x?y", "tsmiWebsiteNoScheme;2;example.org");
       Form1 frm = Ui.Main();
       ToolStripMenuItem tsmiTools = Ui.Find(frm.MainMenuStrip.Items, "tsmiTitleTools");
-      Assert.Equal(new[] { "Touch a file", "-" }, Texts(tsmiTools));
+      Assert.Equal(new[] { "Touch a file", "-", "A label" }, Texts(tsmiTools));
       Assert.Equal(new[] { "Echo" }, Texts(Ui.Find(frm.MainMenuStrip.Items, "tsmiTitleCommands")));
       Assert.Equal(new[] { "1", "/bin/echo", Environment.GetFolderPath(Environment.SpecialFolder.Personal) }, Ui.Find(frm.MainMenuStrip.Items, "tsmiTitleCommands").DropDownItems[0].Tag);
       Assert.Equal(new[] { "Site" }, Texts(Ui.Find(frm.MainMenuStrip.Items, "tsmiTitleWebsites")));
       Assert.Equal("https://example.org/x?y", Ui.Find(frm.MainMenuStrip.Items, "tsmiTitleWebsites").DropDownItems[0].Tag);
 
+      Ui.Click(tsmiTools.DropDownItems[2]);
       Ui.Click(tsmiTools.DropDownItems[0]);
       Ui.Pump(() => File.Exists(gsDir + "/made-by-tool"), 5000);
       Assert.True(File.Exists(gsDir + "/made-by-tool"));
