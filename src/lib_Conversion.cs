@@ -343,7 +343,6 @@ namespace CloseTheDoor {
                         break;
                     }
 
-                    string sPart = sInput.Substring(nStart, (nEnd - nStart) + 1);
                     string sValue = value;
                     string[] sOption = sInput.Substring(nStart + sMatch.Length, nEnd - nStart - sMatch.Length).Split(':');
                     int nOption = 0;
@@ -354,7 +353,7 @@ namespace CloseTheDoor {
                         sValue = Variable_ReplaceOptions(value, nOption, sOption);
                     }
 
-                    sInput = sInput.Substring(0, nStart) + sValue + sInput.Substring(nStart + sPart.Length);
+                    sInput = sInput.Substring(0, nStart) + sValue + sInput.Substring(nEnd + 1);
                     nFrom = nStart + sValue.Length;
                 }
             }

@@ -85,7 +85,7 @@ namespace CloseTheDoor {
                 // A quoted cell can hold line breaks: while the quotes are unbalanced, the record
                 // goes on over the next line.
                 while (sLine.Split('"').Length % 2 == 0 && !srFileIn.EndOfStream)
-                    sLine = sLine.Remove(sLine.Length - gsExportSeparator.Length) + "\n" + srFileIn.ReadLine() + gsExportSeparator;
+                    sLine = sLine.Insert(sLine.Length - gsExportSeparator.Length, "\n" + srFileIn.ReadLine());
                 int j = 0;
 
                 for (int i = 0; i < sLine.Length; i++) {

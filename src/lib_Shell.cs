@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -21,7 +22,7 @@ namespace CloseTheDoor {
 
     lib_Config gLibConfig;
 
-    System.Collections.Concurrent.ConcurrentDictionary<string, string> gdRegAssoc = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+    ConcurrentDictionary<string, string> gdRegAssoc = new ConcurrentDictionary<string, string>();
 
     public lib_Shell(lib_Config libConfig) {
       gLibConfig = libConfig;

@@ -526,7 +526,8 @@ namespace CloseTheDoor
 					}
 				default:
 					{ // Value type
-						if (cSep != ' ' && cSep != '\t' && cSep != '\r' && cSep != '\n')
+						// Here a separator can only be white space.
+						if (cSep.ToString().IndexOfAny(seps) == -1)
 						{ // not a space
 							int nStart = nSep;
 							// Scans a bare token (number, true, false, null) up to the next
