@@ -339,7 +339,7 @@ namespace CloseTheDoor
 			// PID 4 is the Windows System process; the row's name is replaced by the fixed text
 			// "System" so templates get a locale-independent value.
 			int nPid = (int)dgvRow.Cells["colProcessId"].Value;
-			if (nPid == 4)
+			if (nPid == libDllIp.gnPidSystem)
 			{
 				oRet.Add("PROCESSNAME", "System");
 			}
@@ -408,7 +408,7 @@ namespace CloseTheDoor
 					}
 					iPidHandled.Add(nPid);
 					// PID 4 has no executable file to show.
-					if (nPid == 4)
+					if (nPid == libDllIp.gnPidSystem)
 					{
 						throw new Exception(Program.gLibConfig.GetLocaleString("errCantLocateSystem"));
 					}
@@ -449,7 +449,7 @@ namespace CloseTheDoor
 						continue;
 					}
 					iPidHandled.Add(nPid);
-					if (nPid == 4)
+					if (nPid == libDllIp.gnPidSystem)
 					{
 						throw new Exception(Program.gLibConfig.GetLocaleString("errCantTerminateSystem"));
 					}
@@ -549,7 +549,7 @@ namespace CloseTheDoor
 				{
 					string sPathName = ci.sPathName;
 					string sProcessName;
-					if (ci.nPid == 4)
+					if (ci.nPid == libDllIp.gnPidSystem)
 					{
 						sProcessName = Program.gLibConfig.GetLocaleString("processNameSystem");
 					}

@@ -298,7 +298,7 @@ namespace CloseTheDoor {
       tdVar.Add ("PORT",        this.gsVarPort);
       tdVar.Add ("WINDOWS",     this.gsVarWindows);
 
-      if (this.gnVarPid == 4) {
+      if (this.gnVarPid == libDllIp.gnPidSystem) {
         tdVar.Add ("PROCESSNAME", "System");
       } else {
         tdVar.Add ("PROCESSNAME", this.gsVarProcessName);
