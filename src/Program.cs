@@ -89,9 +89,9 @@ namespace CloseTheDoor {
 
             // Every placeholder is applied to every file name before the names are resolved to
             // full paths.
-            foreach (string[] t in glsSpec) {
+            foreach (string[] lsSpec in glsSpec) {
                 for (int j = 0; j < sConfigFiles.Length; j++) {
-                    sConfigFiles[j] = sConfigFiles[j].Replace(t[0], t[1]);
+                    sConfigFiles[j] = sConfigFiles[j].Replace(lsSpec[0], lsSpec[1]);
                 }
             }
             for (int j = 0; j < sConfigFiles.Length; j++) {
@@ -178,8 +178,8 @@ namespace CloseTheDoor {
                 string sConfigKeyItem;
                 ToolStripMenuItem tsmiItem;
 
-                foreach (string t in sContextMenuItems) {
-                    sConfigKeyItem = "contextMenuItem" + t;
+                foreach (string sContextMenuItem in sContextMenuItems) {
+                    sConfigKeyItem = "contextMenuItem" + sContextMenuItem;
                     string sLine = gLibConfig.GetSettings(sConfigKeyItem, string.Empty);
                     sParam = sLine.Split(';');
                     // Lines with fewer fields than eContextMenuConf has values are skipped without
@@ -239,36 +239,36 @@ namespace CloseTheDoor {
 
             List<string> lsUrl = new List<string>();
 
-            string s2;
+            string sUrl;
             Dictionary<string, object> dSpecVariables;
-            foreach (DataGridViewRow t in lDgRow) {
-                s2 = sUrlTemplate;
-                dSpecVariables = dGetVariables(t);
+            foreach (DataGridViewRow dgvRow in lDgRow) {
+                sUrl = sUrlTemplate;
+                dSpecVariables = dGetVariables(dgvRow);
                 foreach (string key in dSpecVariables.Keys) {
-                    string a = "${" + key + "}";
+                    string sVariable = "${" + key + "}";
                     // Each variable value must be a string; any other type makes this cast throw.
-                    string b = (string) dSpecVariables[key];
-                    string c = b;
+                    string sValue = (string) dSpecVariables[key];
+                    string sQuotedValue = sValue;
                     // Values with spaces or dots are quoted so the search engine treats them as a
                     // phrase. The quoted form is used only where the template itself wraps the
                     // placeholder in quotes.
-                    if (c.IndexOf(' ') > -1 || c.IndexOf('.') > -1) {
-                        c = "\"" + c + "\"";
+                    if (sQuotedValue.IndexOf(' ') > -1 || sQuotedValue.IndexOf('.') > -1) {
+                        sQuotedValue = "\"" + sQuotedValue + "\"";
                     }
                     // The quoted placeholder is replaced first; replacing the bare one first would
                     // leave the quotes around an already encoded value.
-                    s2 = s2.Replace("\"" + a + "\"", HttpUtility.UrlEncodeUnicode(c));
-                    s2 = s2.Replace(a, HttpUtility.UrlEncodeUnicode(b));
+                    sUrl = sUrl.Replace("\"" + sVariable + "\"", HttpUtility.UrlEncodeUnicode(sQuotedValue));
+                    sUrl = sUrl.Replace(sVariable, HttpUtility.UrlEncodeUnicode(sValue));
                 }
                 // Collapsing repeated plus signs
-                while (s2.IndexOf("++") > -1) {
+                while (sUrl.IndexOf("++") > -1) {
                     // Url encoding turns spaces into "+", so empty or space-padded values can
                     // leave runs like "a+++b"; these collapse to "a+b".
-                    s2 = s2.Replace("++", "+");
+                    sUrl = sUrl.Replace("++", "+");
                 }
 
-                if (!lsUrl.Contains(s2)) {
-                    lsUrl.Add(s2);
+                if (!lsUrl.Contains(sUrl)) {
+                    lsUrl.Add(sUrl);
                 }
             }
 
