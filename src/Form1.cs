@@ -10,7 +10,7 @@ namespace CloseTheDoor
 	public partial class Form1 : Form
 	{
 
-		bool gbshowSummaryDialog = Program.gLibConfig.GetSettings("showSummaryDialog", true);
+		bool gbShowSummaryDialog = Program.gLibConfig.GetSettings("showSummaryDialog", true);
 
 		public Form1()
 		{
@@ -39,7 +39,7 @@ namespace CloseTheDoor
 		{
 			Program.gLibAuthoring.UpdatesCheck_StartingApp();
 
-			if (gbshowSummaryDialog)
+			if (gbShowSummaryDialog)
 			{
 				SummaryDialog();
 			}
@@ -367,14 +367,14 @@ namespace CloseTheDoor
 				{
 					foreach (string sService in sServiceList)
 					{
-						string sTypeServiceName = sService.TrimStart();
+						string sServiceName = sService.TrimStart();
 						if (sRetServices == null)
 						{
-							sRetServices = "(" + sTypeServiceName;
+							sRetServices = "(" + sServiceName;
 						}
 						else
 						{
-							sRetServices += "|" + sTypeServiceName;
+							sRetServices += "|" + sServiceName;
 						}
 					}
 					sRetServices += ")";
@@ -392,7 +392,7 @@ namespace CloseTheDoor
 		/// </summary>
 		private void LocateProcess(List<DataGridViewRow> lDgRow)
 		{
-			List<int> iPidHandled = new List<int>();
+			List<int> lnPidHandled = new List<int>();
 			List<string> lsPathNameHandled = new List<string>();
 
 			foreach (DataGridViewRow dgvRow in lDgRow)
@@ -402,11 +402,11 @@ namespace CloseTheDoor
 					// A PID is recorded before checks that may throw, so a failing process reports
 					// its error only once.
 					int nPid = (int)dgvRow.Cells["colProcessId"].Value;
-					if (iPidHandled.Contains(nPid))
+					if (lnPidHandled.Contains(nPid))
 					{
 						continue;
 					}
-					iPidHandled.Add(nPid);
+					lnPidHandled.Add(nPid);
 					// PID 4 has no executable file to show.
 					if (nPid == libDllIp.gnPidSystem)
 					{
@@ -437,18 +437,18 @@ namespace CloseTheDoor
 
 		private void TerminateProcess(List<DataGridViewRow> lDgRow)
 		{
-			List<int> iPidHandled = new List<int>();
+			List<int> lnPidHandled = new List<int>();
 
 			foreach (DataGridViewRow dgvRow in lDgRow)
 			{
 				try
 				{
 					int nPid = (int)dgvRow.Cells["colProcessId"].Value;
-					if (iPidHandled.Contains(nPid))
+					if (lnPidHandled.Contains(nPid))
 					{
 						continue;
 					}
-					iPidHandled.Add(nPid);
+					lnPidHandled.Add(nPid);
 					if (nPid == libDllIp.gnPidSystem)
 					{
 						throw new Exception(Program.gLibConfig.GetLocaleString("errCantTerminateSystem"));
@@ -456,7 +456,7 @@ namespace CloseTheDoor
 
 					// The process is looked up before confirming, so an ended PID fails here and
 					// no dialog is shown.
-					System.Diagnostics.Process goProcess = System.Diagnostics.Process.GetProcessById(nPid);
+					System.Diagnostics.Process oProcess = System.Diagnostics.Process.GetProcessById(nPid);
 
 					string[] sArgs = {
 						(string)dgvRow.Cells["colProcessName"].Value, nPid.ToString()
@@ -468,7 +468,7 @@ namespace CloseTheDoor
 					{
 						continue;
 					}
-					goProcess.Kill();
+					oProcess.Kill();
 				}
 				catch (Exception ex)
 				{
@@ -502,17 +502,17 @@ namespace CloseTheDoor
 
 		private void ShowServicesDetails(List<DataGridViewRow> lDgRow)
 		{
-			List<int> iPidHandled = new List<int>();
+			List<int> lnPidHandled = new List<int>();
 			foreach (DataGridViewRow dgvRow in lDgRow)
 			{
 				try
 				{
 					int nPid = (int)dgvRow.Cells["colProcessId"].Value;
-					if (iPidHandled.Contains(nPid))
+					if (lnPidHandled.Contains(nPid))
 					{
 						continue;
 					}
-					iPidHandled.Add(nPid);
+					lnPidHandled.Add(nPid);
 
 					string sProtocolName = (string)dgvRow.Cells["colProtocol"].Value;
 					string sPort = dgvRow.Cells["colIpPort"].Value.ToString();
@@ -562,13 +562,12 @@ namespace CloseTheDoor
 						}
 						else if (sPathName != null)
 						{
-							string sPath = sPathName;
 							// For a known path the name becomes the file name after the last
 							// backslash.
-							int nLastBSlashIndex = sPath.LastIndexOf('\\');
+							int nLastBSlashIndex = sPathName.LastIndexOf('\\');
 							if (nLastBSlashIndex > -1)
 							{
-								sProcessName = sPath.Substring(nLastBSlashIndex + 1);
+								sProcessName = sPathName.Substring(nLastBSlashIndex + 1);
 							}
 						}
 					}
@@ -625,7 +624,7 @@ namespace CloseTheDoor
 			// when rows fail.
 			Program.gLibAuthoring.UpdateTitle(this, lib_Conversion.Variable_ReplaceList(Program.gLibConfig.GetLocaleString("titleMainRefresh"), aConnections.Length));
 
-			if (!bQuiet && gbshowSummaryDialog)
+			if (!bQuiet && gbShowSummaryDialog)
 			{
 				SummaryDialog();
 			}

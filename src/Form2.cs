@@ -116,22 +116,21 @@ namespace CloseTheDoor {
     // --------------------  services stop  --------------------
 
     private List<string> GetServices (bool bButtonClicked) {
-      DataGridViewRow[] CellsToExport;
+      DataGridViewRow[] aDgRow;
       if (bButtonClicked) {
-        int nCount = dgvServices.Rows.Count;
-        CellsToExport = (DataGridViewRow[]) Array.CreateInstance (typeof (DataGridViewRow), nCount);
-        dgvServices.Rows.CopyTo (CellsToExport, 0);
+        aDgRow = (DataGridViewRow[]) Array.CreateInstance (typeof (DataGridViewRow), dgvServices.Rows.Count);
+        dgvServices.Rows.CopyTo (aDgRow, 0);
       } else {
-        CellsToExport = lib_FileCsv.GetSelectedRows (dgvServices).ToArray();
+        aDgRow = lib_FileCsv.GetSelectedRows (dgvServices).ToArray();
       }
 
       List<string> asReturn = new List<string>();
-      foreach (DataGridViewRow Row in CellsToExport) {
+      foreach (DataGridViewRow dgvRow in aDgRow) {
         // Rows come from FeedServices with a bool in the check column. A null value here would
         // fail the unboxing cast.
-        if (bButtonClicked && ! (bool) Row.Cells ["colSvcSelected"].Value) continue;
+        if (bButtonClicked && ! (bool) dgvRow.Cells ["colSvcSelected"].Value) continue;
 
-        string sName = (string) Row.Cells ["colServiceName"].Value;
+        string sName = (string) dgvRow.Cells ["colServiceName"].Value;
         asReturn.Add (sName);
       }
 
@@ -211,7 +210,7 @@ namespace CloseTheDoor {
 
       // Title of first row clicked, toggle all checks
       bool bNewCheckVal = ! (bool) dgvServices.Rows [0].Cells ["colSvcSelected"].Value;
-      foreach (DataGridViewRow Row in dgvServices.Rows) Row.Cells ["colSvcSelected"].Value = bNewCheckVal;
+      foreach (DataGridViewRow dgvRow in dgvServices.Rows) dgvRow.Cells ["colSvcSelected"].Value = bNewCheckVal;
 
       // Without this refresh, a check cell still in edit mode would keep showing its old value.
       dgvServices.RefreshEdit();
@@ -260,10 +259,10 @@ namespace CloseTheDoor {
       try {
         // The highlighted rows feed both the web search and the row set that GetServices reads
         // when bButtonClicked is false.
-        List<DataGridViewRow>  CellsToExport = lib_FileCsv.GetSelectedRows (dgvServices);
+        List<DataGridViewRow>  lDgRow = lib_FileCsv.GetSelectedRows (dgvServices);
         switch (tsmiClicked.Name) {
           case "tsmiServiceUrl":
-            Program.SearchTheWeb ((string) tsmiClicked.Tag, CellsToExport, GetVariables);
+            Program.SearchTheWeb ((string) tsmiClicked.Tag, lDgRow, GetVariables);
             break;
 
           case "tsmiServiceStop":
