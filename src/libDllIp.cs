@@ -352,8 +352,7 @@ namespace CloseTheDoor
 						sPathName = serviceRegInfo.sImagePath;
 					if (sServices == null)
 					{
-						List<string> lServices = serviceRegInfo.lServices;
-						if (lServices.Count > 0)
+						if (serviceRegInfo.lServices.Count > 0)
 							sServices = String.Join(", ", serviceRegInfo.lServices.ToArray());
 					}
 				}
@@ -387,9 +386,9 @@ namespace CloseTheDoor
 
 			if (fileVersionInfo != null)
 			{
-				oDetails[(int)ePidDetail.sCompany] = fileVersionInfo.CompanyName; ;
-				oDetails[(int)ePidDetail.sProductName] = fileVersionInfo.ProductName; ;
-				oDetails[(int)ePidDetail.sDescription] = fileVersionInfo.FileDescription; ;
+				oDetails[(int)ePidDetail.sCompany] = fileVersionInfo.CompanyName;
+				oDetails[(int)ePidDetail.sProductName] = fileVersionInfo.ProductName;
+				oDetails[(int)ePidDetail.sDescription] = fileVersionInfo.FileDescription;
 			}
 
 			return oDetails;
@@ -456,47 +455,47 @@ namespace CloseTheDoor
 						RegistryKey regSubKey = regKey.OpenSubKey(sSubKeyName);
 						try
 						{
-							object ImagePath = regSubKey.GetValue("ImagePath");
-							if (ImagePath == null)
+							object oImagePath = regSubKey.GetValue("ImagePath");
+							if (oImagePath == null)
 								continue;
-							object Type = regSubKey.GetValue("Type");
-							if (Type == null)
+							object oType = regSubKey.GetValue("Type");
+							if (oType == null)
 								continue;
 
-							string sServiceFuncName = null;
-							if (ImagePath is string)
-								sServiceFuncName = (string)ImagePath;
+							string sServiceImagePath = null;
+							if (oImagePath is string)
+								sServiceImagePath = (string)oImagePath;
 							else
-								sServiceFuncName = ImagePath.ToString();
+								sServiceImagePath = oImagePath.ToString();
 
 							int nType = 0;
-							if (Type is int)
-								nType = (int)Type;
-							else if (Type is string)
-								int.TryParse((string)Type, out nType);
+							if (oType is int)
+								nType = (int)oType;
+							else if (oType is string)
+								int.TryParse((string)oType, out nType);
 							else
-								nType = (int)Type;
+								nType = (int)oType;
 
 							// Types below 0x10 are skipped. Values of 0x10 and above are service
 							// processes in the Win32 service type flags.
 							if (nType < 0x10) // Sys-Drivers we don't need.
 								continue;
-							if ((nType < 2) && sServiceFuncName.StartsWith(@"\systemroot\", true, CultureInfo.CurrentCulture))
-								sServiceFuncName = @"%SystemRoot%" + sServiceFuncName.Substring(11);
+							if ((nType < 2) && sServiceImagePath.StartsWith(@"\systemroot\", true, CultureInfo.CurrentCulture))
+								sServiceImagePath = @"%SystemRoot%" + sServiceImagePath.Substring(11);
 							
-							sServiceFuncName = lib_Shell.GetExecutableFromFullCommand(sServiceFuncName, true, @"%SystemRoot%\");
-							if (sServiceFuncName == null)
+							sServiceImagePath = lib_Shell.GetExecutableFromFullCommand(sServiceImagePath, true, @"%SystemRoot%\");
+							if (sServiceImagePath == null)
 								continue;
 
-							string sFnShort = sServiceFuncName;
+							string sFnShort = sServiceImagePath;
 							// For example, "%SystemRoot%\System32\svchost.exe" gives the key
 							// "svchost".
-							int nDlsDotPos = sFnShort.LastIndexOf('\\');
-							if (nDlsDotPos > -1)
-								sFnShort = sFnShort.Substring(nDlsDotPos + 1);
-							nDlsDotPos = sFnShort.LastIndexOf('.');
-							if (nDlsDotPos > -1)
-								sFnShort = sFnShort.Substring(0, nDlsDotPos);
+							int nSepPos = sFnShort.LastIndexOf('\\');
+							if (nSepPos > -1)
+								sFnShort = sFnShort.Substring(nSepPos + 1);
+							nSepPos = sFnShort.LastIndexOf('.');
+							if (nSepPos > -1)
+								sFnShort = sFnShort.Substring(0, nSepPos);
 							sFnShort = sFnShort.ToLower();
 
 							// SERVICE_REGINFO is a struct, but lServices is a shared list. Adding
@@ -508,7 +507,7 @@ namespace CloseTheDoor
 							else
 							{
 								regInfo = new SERVICE_REGINFO();
-								regInfo.sImagePath = sServiceFuncName;
+								regInfo.sImagePath = sServiceImagePath;
 								regInfo.lServices = new List<string>();
 							}
 							regInfo.lServices.Add(sSubKeyName);
@@ -533,7 +532,7 @@ namespace CloseTheDoor
 		/// Loads the registry map on first use. It is not refreshed afterwards, so services
 		/// installed later are not seen until restart.
 		/// </summary>
-		private static bool FindExecPath_Services(string sLowProcessName, ref SERVICE_REGINFO lServices)
+		private static bool FindExecPath_Services(string sLowProcessName, ref SERVICE_REGINFO serviceRegInfo)
 		{
 			if (glServices == null)
 				ServicesRegInfos_Update();
@@ -543,7 +542,7 @@ namespace CloseTheDoor
 				return false;
 			}
 
-			lServices = glServices[sLowProcessName];
+			serviceRegInfo = glServices[sLowProcessName];
 
 			return true;
 		}
@@ -712,21 +711,21 @@ namespace CloseTheDoor
 					else
 					{
 						// IP_v6
-						MIB_UDP6ROW_OWNER_PID tcp6Row = (MIB_UDP6ROW_OWNER_PID) Marshal.PtrToStructure(rowPtr, typeof(MIB_UDP6ROW_OWNER_PID));
-						IPAddress localAddr = new IPAddress(tcp6Row.ucLocalAddr);
+						MIB_UDP6ROW_OWNER_PID udp6Row = (MIB_UDP6ROW_OWNER_PID) Marshal.PtrToStructure(rowPtr, typeof(MIB_UDP6ROW_OWNER_PID));
+						IPAddress localAddr = new IPAddress(udp6Row.ucLocalAddr);
 
 						if (localAddr.ToString() != gsIPv6Loopback)
 						{
 							CONNECTION_INFO connectionInfo = new CONNECTION_INFO();
 
-							int nPort = tcp6Row.localPort1 * 256 + tcp6Row.localPort2;
+							int nPort = udp6Row.localPort1 * 256 + udp6Row.localPort2;
 							connectionInfo.ipEndPoint = new IPEndPoint(localAddr, nPort);
 							connectionInfo.eProtocol = teProtocol.UDPv6;
-							connectionInfo.nPid = tcp6Row.owningPid;
+							connectionInfo.nPid = udp6Row.owningPid;
 
 							lConnectionInfo.Add(connectionInfo);
 						}
-						rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(tcp6Row));   // next entry
+						rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(udp6Row));   // next entry
 					}
 				}
 			}
