@@ -364,9 +364,9 @@ namespace CloseTheDoor
 					return null;
 				}
 				sValue = sRss.Substring(nStart,nEnd-nStart);
-				string sValue2; 
-				sValue2 = sValue.ToLower();
-				if ((sValue2.IndexOf(sLookingFor) > -1) && IsWebUrl(sValue))
+				string sLowValue; 
+				sLowValue = sValue.ToLower();
+				if ((sLowValue.IndexOf(sLookingFor) > -1) && IsWebUrl(sValue))
 				{
 					return sValue;
 				}

@@ -202,9 +202,9 @@ namespace CloseTheDoor {
 
             // If not array of variable name is given, generating them with a basic numerotation.
             if (sVariable == null) {
-                int oLength = oValue.Length;
-                sVariable = (string[]) Array.CreateInstance(typeof(string), oLength);
-                for (int i = 0; i < oLength; i++) {
+                int nLength = oValue.Length;
+                sVariable = (string[]) Array.CreateInstance(typeof(string), nLength);
+                for (int i = 0; i < nLength; i++) {
                     sVariable[i] = (i + 1).ToString();
                 }
             }
@@ -220,28 +220,27 @@ namespace CloseTheDoor {
 
                 if (obj is int || obj is long || obj is float || obj is double || obj is Int16 || obj is SByte) {
                     // Plural detection
-                    bool fPlural, fZero;
+                    bool fSingular, fZero;
                     if (obj is int) {
-                        // Named fPlural, but it is true for absolute values below 2, i.e. the
-                        // singular case. So ${Plural:n:singular:plural}'s second part is used for
-                        // -1, 0 and 1, and the first part otherwise. With "${Plural:1:s}", 1 gives
-                        // "" and 5 gives "s".
-                        fPlural = Math.Abs((int) obj) < 2;
+                        // True for absolute values below 2, the singular case: then the
+                        // tag's second part is used for -1, 0 and 1, and the first part
+                        // otherwise. With "${Plural:1:s}", 1 gives "" and 5 gives "s".
+                        fSingular = Math.Abs((int) obj) < 2;
                         fZero = (((int) obj) == 0);
                     } else if (obj is long) {
-                        fPlural = Math.Abs((long) obj) < 2;
+                        fSingular = Math.Abs((long) obj) < 2;
                         fZero = (((long) obj) == 0);
                     } else if (obj is float) {
-                        fPlural = Math.Abs((float) obj) < 2;
+                        fSingular = Math.Abs((float) obj) < 2;
                         fZero = (((float) obj) == 0);
                     } else if (obj is double) {
-                        fPlural = Math.Abs((double) obj) < 2;
+                        fSingular = Math.Abs((double) obj) < 2;
                         fZero = (((double) obj) == 0);
                     } else if (obj is Int16) {
-                        fPlural = Math.Abs((Int16) obj) < 2;
+                        fSingular = Math.Abs((Int16) obj) < 2;
                         fZero = (((Int16) obj) == 0);
                     } else { // if (obj is SByte)
-                        fPlural = Math.Abs((SByte) obj) < 2;
+                        fSingular = Math.Abs((SByte) obj) < 2;
                         fZero = (((SByte) obj) == 0);
                     }
 
@@ -262,7 +261,7 @@ namespace CloseTheDoor {
                         index += match.Length;
                         string[] sPluralise = sInput.Substring(index, nEnd - index).Split(':');
                         value = sPluralise[0];
-                        if (fPlural) {
+                        if (fSingular) {
                             if (sPluralise.Length < 2) {
                                 value = string.Empty;
                             } else {

@@ -278,10 +278,10 @@ namespace CloseTheDoor
 					lCsvData.Add(lsHeader);
 				}
 				
-				DateTime LocalTime;
+				DateTime dtUtcTime;
 				// The date column is in UTC, while the file name date is local, so rows near
 				// midnight can seem to be in the wrong file.
-				LocalTime = DateTime.UtcNow;
+				dtUtcTime = DateTime.UtcNow;
 				
 				string sProcessorTime;
 				sProcessorTime = Math.Round(gpCurProcess.TotalProcessorTime.TotalMilliseconds).ToString();
@@ -289,7 +289,7 @@ namespace CloseTheDoor
 				{
 					string[] lsValue;
 					lsValue = new string[]{
-						LocalTime.ToShortDateString()+ " " + LocalTime.ToLongTimeString(),
+						dtUtcTime.ToShortDateString()+ " " + dtUtcTime.ToLongTimeString(),
 						gpCurProcess.MainModule.ModuleName,
 						Environment.MachineName,
 						gpCurProcess.SessionId.ToString(),
@@ -321,7 +321,7 @@ namespace CloseTheDoor
 					
 					string[] lsValue;
 					lsValue = new string[]{
-						LocalTime.ToShortDateString() + " " + LocalTime.ToLongTimeString(),
+						dtUtcTime.ToShortDateString() + " " + dtUtcTime.ToLongTimeString(),
 						gpCurProcess.MainModule.ModuleName,
 						Environment.MachineName,
 						gpCurProcess.SessionId.ToString(),

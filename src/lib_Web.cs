@@ -291,13 +291,13 @@ namespace CloseTheDoor
 
 		public static string Html_GetTagAttribut(string sHtmlTag,string sLowHtmlTag,string sLowAttributeName)
 		{ // Get the value of the attribute $sAttributeName of this html tag
-			int nGtSign = sHtmlTag.IndexOf('<');
-			if (nGtSign == -1) return(null);
-			int nEndTag = sHtmlTag.IndexOf('>',nGtSign+1);
+			int nLtSign = sHtmlTag.IndexOf('<');
+			if (nLtSign == -1) return(null);
+			int nEndTag = sHtmlTag.IndexOf('>',nLtSign+1);
 			if (nEndTag == -1) return(null);
 			// Attributes start after the first white space, so a tag with none ("<br>") yields
 			// null rather than an empty set.
-			int nStart = sHtmlTag.IndexOfAny(new char[] { ' ', '\t', '\r', '\n' },nGtSign+1);
+			int nStart = sHtmlTag.IndexOfAny(new char[] { ' ', '\t', '\r', '\n' },nLtSign+1);
 			if (nStart == -1) return(null);
 
 			Dictionary<string,string> dAtts = Html_GetTagAttributs(sHtmlTag,sHtmlTag.ToLower(),nStart,nEndTag);
@@ -402,7 +402,7 @@ namespace CloseTheDoor
 				string[] asCookieParts;
 
 				string sTempCookie = sActCookie.Trim();
-				asCookieParts = sTempCookie.Split(new char[] { '=' }, 2); ;
+				asCookieParts = sTempCookie.Split(new char[] { '=' }, 2);
 				sCookieName = asCookieParts[0].TrimEnd();
 
 				if (sCookieName.Length == 0) continue;
@@ -436,9 +436,9 @@ namespace CloseTheDoor
 			// combined, e.g. History|Cookies = 3.
 			asExe[1] = "InetCpl.cpl,ClearMyTracksByProcess " + nWhatToCleanMask.ToString();
 
-			ProcessStartInfo sExe = new ProcessStartInfo(asExe[0],asExe[1]);
-			sExe.WindowStyle = ProcessWindowStyle.Minimized;
-			return(System.Diagnostics.Process.Start(sExe));
+			ProcessStartInfo psExe = new ProcessStartInfo(asExe[0],asExe[1]);
+			psExe.WindowStyle = ProcessWindowStyle.Minimized;
+			return(System.Diagnostics.Process.Start(psExe));
 		} // ClearMyTracks
 
 		//---- Json ------------------------------------------------------
