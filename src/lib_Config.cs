@@ -524,8 +524,8 @@ namespace CloseTheDoor {
           sVariable = Environment.GetFolderPath((Environment.SpecialFolder)Enum.Parse(typeof(Environment.SpecialFolder), sSpecialFolderName));
           // I need to parse since some are preceded by number (ex. System = 37)
 
-          string[] lsGui = new string[] { "${" + sSpecialFolderName + "}", sVariable };
-          lsReturn.Add(lsGui);
+          string[] lsSpec = new string[] { "${" + sSpecialFolderName + "}", sVariable };
+          lsReturn.Add(lsSpec);
         } catch (System.Security.SecurityException) {
           // safe ignore when GetFolderPath raise a [SecurityException]
         }
@@ -536,8 +536,8 @@ namespace CloseTheDoor {
       // lsReturn represent all mapping so far, ex. %SYSTEMROOT% or %SYSTEMDRIVE%
 
       foreach (string sItemName in gdLang.Keys) {
-        string[] lsGui = new string[] { "${lang:" + sItemName + "}", gdLang[sItemName] };
-        lsReturn.Add(lsGui);
+        string[] lsSpec = new string[] { "${lang:" + sItemName + "}", gdLang[sItemName] };
+        lsReturn.Add(lsSpec);
       }
     }
 

@@ -36,7 +36,7 @@ namespace CloseTheDoor {
             if (sValue == null) return string.Empty;
             // The need to quote is judged on the full value, before trimming, so a shortened cell
             // may still be quoted.
-            bool isExportSeparator = (sValue.IndexOf(gsExportSeparator) > -1) || (sValue.IndexOf('"') > -1) || (sValue.IndexOf('\n') > -1) || (sValue.IndexOf('\r') > -1);
+            bool bQuote = (sValue.IndexOf(gsExportSeparator) > -1) || (sValue.IndexOf('"') > -1) || (sValue.IndexOf('\n') > -1) || (sValue.IndexOf('\r') > -1);
 
             if (nMaxLength > -1 && sValue.Length > nMaxLength) {
                 sValue = sValue.Substring(0, nMaxLength);
@@ -44,7 +44,7 @@ namespace CloseTheDoor {
 
             // Replace all double quote by pair of double quote to unprotect is all the same.
             sValue = sValue.Replace("\"", "\"\"");
-            if (!isExportSeparator) {
+            if (!bQuote) {
                 return sValue;
             }
 
